@@ -600,13 +600,7 @@ namespace FenbeLio.Model
 
 		private static short[] FromBytesToSamples(byte[] data)
 		{
-			int len = data.Length / 2;
-			short[] result = new short[len];
-			for (int i = 0; i < len; i++)
-			{
-				result[i] = (short)((data[i * 2 + 1] << 8) | data[i * 2]);
-			}
-			return result;
+			return DTMFManager.DTMF.ToSamples(data, data.Length);
 		}
 
 		bool IsPhoneUnknown(string phone)
@@ -714,7 +708,7 @@ namespace FenbeLio.Model
 					}
 
 					callInfo.DateTime = DateTime.Now;
-					callInfo.CallType = (CallDb.CallType)(isIncoming ? CallDb.CallType.In : CallDb.CallType.Out);
+					callInfo.CallType = (CallDb.CallType)(isIncoming ? CallDb.CallType.Incoming : CallDb.CallType.Outgoing);
 					callInfo.LocalPhone = localPhone;
 					// Rejected is the default result. Later steps overwrite it only when the call
 					// is missed or recorded.

@@ -55,11 +55,7 @@ namespace FenbeLio.Model
         private volatile bool isCheckOKError;
         private volatile bool isCheckGreaterThanError;
 
-        /// <summary>
-        /// This buffer is static, so every modem instance shares it. Two modems that read audio at
-        /// the same time write into the same bytes.
-        /// </summary>
-        private static readonly byte[] audioBuf = new byte[AudioBlockSize];
+        private readonly byte[] audioBuf = new byte[AudioBlockSize];
 
 
         private AutoResetEvent waitResetEvent = new AutoResetEvent(false);
@@ -376,13 +372,13 @@ namespace FenbeLio.Model
             }
 
             // The recording includes everything read up to and including the '#' block.
-            if (Settings.Default.RecordDTMFToFile)
+            if (FenbeLio.Properties.Settings.Default.RecordDTMFToFile)
             {
                 var data = streamToSave.ToArray();
                 var header = Stuff.CreateWavHeader(data.Length);
-                var directory = Settings.Default.RecordsDirectory;
+                var directory = FenbeLio.Properties.Settings.Default.RecordsDirectory;
 
-                if (Settings.Default.ModemsRecordsSubDir)
+                if (FenbeLio.Properties.Settings.Default.ModemsRecordsSubDir)
                 {
                     directory = Path.Combine(directory, (this.index + 1).ToString());
                 }
@@ -518,9 +514,9 @@ namespace FenbeLio.Model
         void commandPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             var s = commandPort.ReadExisting();
-            if (Settings.Default.FullDetailsLog)
+            if (FenbeLio.Properties.Settings.Default.FullDetailsLog)
             {
-                if ((!Settings.Default.NoCSQLog) || (!isCSQcommand))
+                if ((!FenbeLio.Properties.Settings.Default.NoCSQLog) || (!isCSQcommand))
                 {
                     InfoLog("[read] : " + s);
                 }
@@ -780,9 +776,9 @@ namespace FenbeLio.Model
                     // return.
                     c = command + ((zCommand) ? '\x1a' : '\r');
 					commandPort.Write(c);
-					if (Settings.Default.FullDetailsLog)
+					if (FenbeLio.Properties.Settings.Default.FullDetailsLog)
 					{
-						if ((!Settings.Default.NoCSQLog) || (!isCSQcommand))
+						if ((!FenbeLio.Properties.Settings.Default.NoCSQLog) || (!isCSQcommand))
 						{
 							InfoLog("[write] : " + c);
 						}
@@ -978,14 +974,18 @@ namespace FenbeLio.Model
         }
 
         /// <summary>
-        /// Takes the first quoted field after +CLCC. A reply that carries only +CLIP has no +CLCC,
-        /// so it gives null.
+        /// Takes the first quoted field after +CLCC, or after +CLIP when the reply carries no
+        /// +CLCC.
         /// </summary>
         private string ParsePhoneNumber(string s)
         {
             string res = null;
 
             int i = s.IndexOf("+CLCC");
+            if (i == -1)
+            {
+                i = s.IndexOf("+CLIP");
+            }
             if (i != -1)
             {
                 int i1 = s.IndexOf('"', i);
