@@ -1096,10 +1096,13 @@ namespace FenbeLio.Model
 
         /// <summary>
         /// Counts CLCC entries that contain ",0,0,1,". Fewer than two means the call being recorded
-        /// has ended. A null reply, such as after a timeout, throws here.
+        /// has ended. A null reply (a timeout, or a closed or cancelled request) ends it too.
         /// </summary>
         private bool TestFinishRecord(string s)
         {
+            if (s == null)
+                return true;
+
             bool r = false;
 
             int count = 0;

@@ -252,8 +252,8 @@ namespace FenbeLio.Tools
 			return arr;
 		}
 		/// <summary>
-		/// Packs one call and sends it synchronously; connection failure in the TcpClient
-		/// constructor is not caught here and reaches the caller.
+		/// Packs one call and sends it synchronously; a failed connection is logged like a failed
+		/// send and does not reach the caller.
 		/// </summary>
 		internal static void UploadRecord(CallInfo callInfo)
 		{
@@ -325,15 +325,16 @@ namespace FenbeLio.Tools
 			r.mark = (uint)IPAddress.NetworkToHostOrder(r.size);
 
 			// отправляем данные
-			TcpClient client = new TcpClient(set.RemoteAddress, Convert.ToInt32(set.RemotePort));
+			TcpClient client = null;
 			byte[] sendData = GetBytes(r);
 			// The answer is read into a 12-byte buffer and only its length is logged; its content
 			// is never inspected.
 			byte[] receiveData = new byte[12];
 			int acceptedLength = 0;
-			NetworkStream nstream = client.GetStream();
 			try
 			{
+				client = new TcpClient(set.RemoteAddress, Convert.ToInt32(set.RemotePort));
+				NetworkStream nstream = client.GetStream();
 				// отправляем данные на сервер
 				Log.Info("[RemoteUpload] -> Start upload to server " + set.RemoteAddress + ":" + Convert.ToInt32(set.RemotePort) + ", " + sendData.Length + " bytes.");
 				nstream.Write(sendData, 0, sendData.Length);
@@ -363,7 +364,8 @@ namespace FenbeLio.Tools
 			finally
 			{
 				Log.Info("[RemoteUpload] -> Close remote client.");
-				client.Close();
+				if (client != null)
+					client.Close();
 			}
 		}
 	}

@@ -148,5 +148,17 @@ namespace FenbeLio.Tests
             Assert.Equal(0, packet.IsBodyFileExist);
             Assert.Empty(packet.BodyFile);
         }
+
+        [Fact]
+        public void UploadToAPortWhereNothingListensReturns()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Settings.Default.RemoteAddress = "127.0.0.1";
+            Settings.Default.RemotePort = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
+            listener.Stop();
+
+            RemoteUpload.UploadRecord(new CallInfo { ModemName = "Модем 1", DateTime = DateTime.Now, CallType = CallType.Incoming, CallResult = CallResult.Accepted });
+        }
     }
 }
