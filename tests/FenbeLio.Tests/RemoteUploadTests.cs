@@ -20,10 +20,7 @@ namespace FenbeLio.Tests
         /// </summary>
         private static byte[] Upload(CallInfo callInfo)
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Settings.Default.RemoteAddress = "127.0.0.1";
-            Settings.Default.RemotePort = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
+            TcpListener listener = ListenForUpload();
             Task<byte[]> server = Task.Run(() =>
             {
                 using (TcpClient client = listener.AcceptTcpClient())
@@ -45,6 +42,18 @@ namespace FenbeLio.Tests
             {
                 listener.Stop();
             }
+        }
+
+        /// <summary>
+        /// Starts a listener on a free port of this machine and points the upload settings at it.
+        /// </summary>
+        private static TcpListener ListenForUpload()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Settings.Default.RemoteAddress = "127.0.0.1";
+            Settings.Default.RemotePort = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
+            return listener;
         }
 
         private static byte[] ReadExactly(Stream stream, int count)
@@ -152,11 +161,7 @@ namespace FenbeLio.Tests
         [Fact]
         public void UploadToAPortWhereNothingListensReturns()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Settings.Default.RemoteAddress = "127.0.0.1";
-            Settings.Default.RemotePort = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
-            listener.Stop();
+            ListenForUpload().Stop();
 
             RemoteUpload.UploadRecord(new CallInfo { ModemName = "Модем 1", DateTime = DateTime.Now, CallType = CallType.Incoming, CallResult = CallResult.Accepted });
         }
