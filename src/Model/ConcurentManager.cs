@@ -823,13 +823,16 @@ namespace FenbeLio.Model
 						Thread.Sleep(150);
 					}
 
+					if (this.isStopSignal1400Request) break;
+
 					try
 					{
 						modem.PlayToneMessage();
 					}
-					catch
+					catch (Exception ex)
 					{
 						Debug.WriteLine("Thread1400 exc");
+						LogWarn("Thread1400 exc: " + ex.Message);
 						break;
 					}
 

@@ -210,8 +210,8 @@ namespace FenbeLio.Model
         }
 
         /// <summary>
-        /// Returns true on ^CONN and false on ^CEND. Either way, result holds the last received
-        /// chunk.
+        /// Returns true on ^CONN, and false on ^CEND or when CancelAllWait releases it. Either way,
+        /// result holds the last received chunk.
         /// </summary>
         public bool WaitConn(
             out string result)
@@ -219,6 +219,7 @@ namespace FenbeLio.Model
             Debug.WriteLine("Waiting Conn");
             waitResetEvent.Reset();
             this.waitAnswer = "";
+            this.waitConnected = false;
             this.isWaitConn = true;
             waitResetEvent.WaitOne();
             this.isWaitConn = false;

@@ -209,7 +209,10 @@ namespace FenbeLio.Model
 
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\CIMV2", "SELECT * FROM Win32_PnPEntity WHERE ClassGuid=\"{4d36e978-e325-11ce-bfc1-08002be10318}\" AND Caption LIKE '%(" + safePortName + ")'"))
             {
-                res = (searcher.Get().Count == 1);
+                using (ManagementObjectCollection found = searcher.Get())
+                {
+                    res = (found.Count == 1);
+                }
             }
 
             return res;

@@ -31,7 +31,11 @@ namespace FenbeLio.Tools
 	            // start-up never fails because of it.
 	            try
 	            {
-		            osVer = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem").Get().Cast<ManagementObject>().Select(x => x.GetPropertyValue("Caption")).FirstOrDefault();
+		            using (var searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem"))
+		            using (var found = searcher.Get())
+		            {
+		                osVer = found.Cast<ManagementObject>().Select(x => x.GetPropertyValue("Caption")).FirstOrDefault();
+		            }
 	            }
 	            catch (Exception ex)
 	            {

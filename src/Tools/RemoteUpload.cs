@@ -271,7 +271,7 @@ namespace FenbeLio.Tools
 			r.deviceName = Encoding.ASCII.GetBytes(Environment.MachineName);
 			r.deviceNameLength = (byte)r.deviceName.Length;
 			r.line = 0;
-			r.channelName = Encoding.UTF8.GetBytes(callInfo.ModemName);
+			r.channelName = Encoding.Unicode.GetBytes(callInfo.ModemName);
 			r.channelNameLength = (byte)r.channelName.Length;
 			r.startDateTime = callInfo.DateTime.ToOADate();
 			// Seconds are truncated, e.g. 61.9 s becomes 61.
@@ -357,9 +357,9 @@ namespace FenbeLio.Tools
 					Log.Info("[RemoteUpload] -> Exception while reading answer from remote server!");
 				}
 			}
-			catch
+			catch (Exception ex)
 			{
-				Log.Info("[RemoteUpload] -> Exception while sending data to remote server!");
+				Log.ErrorException("[RemoteUpload] -> Exception while sending data to remote server!", ex);
 			}
 			finally
 			{

@@ -18,6 +18,7 @@ namespace FenbeLio.Windows
     {
         SimpleModem modem = null;
         Thread thread = null;
+        bool isClosing = false;
 
         DoubleAnimation anim = new DoubleAnimation();
         System.Windows.Media.RotateTransform rt = new System.Windows.Media.RotateTransform();
@@ -79,6 +80,7 @@ namespace FenbeLio.Windows
 
         void PhoneDetermWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            isClosing = true;
             if (thread != null && thread.IsAlive)
             {
                 // WaitRingCancel unblocks WaitRing so Join returns; the port is closed only after
@@ -97,10 +99,12 @@ namespace FenbeLio.Windows
         private void PhoneDetermWindow_OnThreadCompleted(string phone)
         {
             // The event is raised on the worker thread; DialogResult may only be set on the UI
-            // thread, so the work is marshalled there.
+            // thread, so the work is marshalled there. A window that began closing before the
+            // work ran is left alone.
             this.Dispatcher.BeginInvoke(new Action(
             () =>   // метод callback будет выполнен в основном UI-потоке
             {
+                if (isClosing) return;
                 Phone = phone;
                 this.DialogResult = true;
             }

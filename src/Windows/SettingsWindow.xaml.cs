@@ -297,8 +297,8 @@ namespace FenbeLio.Windows
 				OutgoingCallWarningComboBox.SelectedItem = CallWarning.Tone;
 				
 				RemoteUploadCheckBox.IsChecked = false;
-				// The port is not reset, so the old port stays in the field.
 				RemoteAddressTextBox.Text = "";
+				RemotePortTextBox.Text = "";
 				
 				Log.Info("Settings Reseted");
 			}

@@ -99,7 +99,7 @@ namespace FenbeLio.Tests
             reader.ReadBytes(16 + 4);
             packet.DeviceName = readText(Encoding.ASCII);
             reader.ReadInt16();
-            packet.ChannelName = readText(Encoding.UTF8);
+            packet.ChannelName = readText(Encoding.Unicode);
             packet.StartDateTime = reader.ReadDouble();
             packet.Length = reader.ReadInt32();
             packet.RingType = reader.ReadInt16();
