@@ -497,8 +497,7 @@ namespace FenbeLio.Model
 
 			// Whole seconds only; for example, 250000 bytes gives 15 s.
 			int durationInSeconds = wheather.Length / 16000;
-			TimeSpan durationTimeSpan = TimeSpan.FromSeconds(durationInSeconds);
-			callInfo.Duration = durationTimeSpan;
+			callInfo.Duration = TimeSpan.FromSeconds(durationInSeconds);
 
 			callInfo.CallResult = CallDb.CallResult.Accepted;
 
@@ -529,9 +528,9 @@ namespace FenbeLio.Model
 			{
 				// These are byte offsets: 48000 bytes is 3 s and 240000 bytes is 15 s at 16000
 				// bytes/s.
-				int warningMessageDalay = 48000;
-				int tone1400Dalay = 240000;
-				int firstTonePos = warningMessageDalay + tone1400Dalay;
+				int warningMessageDelay = 48000;
+				int tone1400Delay = 240000;
+				int firstTonePos = warningMessageDelay + tone1400Delay;
 				int count = 0;
 				while (true)
 				{
@@ -541,7 +540,7 @@ namespace FenbeLio.Model
 					{
 						break;
 					}
-					firstTonePos += tone1400Dalay;
+					firstTonePos += tone1400Delay;
 					count++;
 
 					// Tone1Min stops after four repeats, about one minute of tones.
@@ -583,17 +582,17 @@ namespace FenbeLio.Model
 		/// </summary>
 		private static short AddSample(short value, short sample)
 		{
-			int abs = value + sample;
-			if (Math.Abs(abs) > maxAbsSampleValue)
+			int sum = value + sample;
+			if (Math.Abs(sum) > maxAbsSampleValue)
 			{
-				if (abs > 0)
+				if (sum > 0)
 					value = maxAbsSampleValue;
 				else
-					value = -30000;
+					value = -maxAbsSampleValue;
 			}
 			else
 			{
-				value = (short)abs;
+				value = (short)sum;
 			}
 			return value;
 		}
@@ -708,7 +707,7 @@ namespace FenbeLio.Model
 					}
 
 					callInfo.DateTime = DateTime.Now;
-					callInfo.CallType = (CallDb.CallType)(isIncoming ? CallDb.CallType.Incoming : CallDb.CallType.Outgoing);
+					callInfo.CallType = isIncoming ? CallDb.CallType.Incoming : CallDb.CallType.Outgoing;
 					callInfo.LocalPhone = localPhone;
 					// Rejected is the default result. Later steps overwrite it only when the call
 					// is missed or recorded.
