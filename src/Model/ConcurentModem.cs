@@ -167,9 +167,9 @@ namespace FenbeLio.Model
             // This flag only tells the receive handler and SendCommand to skip logging when
             // NoCSQLog is set. It is cleared even when the command fails.
             isCSQcommand = true;
-            var ata = SendCommand("AT+CSQ");
+            var answer = SendCommand("AT+CSQ");
             isCSQcommand = false;
-            return ParseSignalLevel(ata);
+            return ParseSignalLevel(answer);
         }
 
         internal void CloseRequest()
@@ -787,7 +787,7 @@ namespace FenbeLio.Model
 
                     // This fixed 500 ms pause is added to every command before the wait for a
                     // reply begins.
-                    Thread.Sleep(500);
+                    Thread.Sleep(SendCommandTimeOut);
                 }
                 catch (Exception errEx)
                 {
@@ -1023,8 +1023,7 @@ namespace FenbeLio.Model
         internal static byte[] GetAudioFromResource(Uri uri)
         {
             byte[] bytes = null;
-            System.Windows.Resources.StreamResourceInfo info = null;
-            info = System.Windows.Application.GetResourceStream(uri);
+            System.Windows.Resources.StreamResourceInfo info = System.Windows.Application.GetResourceStream(uri);
             using (Stream readerStream = info.Stream)
             {
                 using (MemoryStream ms = new MemoryStream())
@@ -1054,9 +1053,9 @@ namespace FenbeLio.Model
             {
                 var ts = DateTime.Now - startTime;
 
-                // The offset is 20 ms per block and should match AudioPortBlockTimeOut. For
-                // example, block 5 is due at 100 ms.
-                var diff = ts.TotalMilliseconds - (i * 20);
+                // The offset is AudioPortBlockTimeOut, 20 ms, per block. For example, block 5 is
+                // due at 100 ms.
+                var diff = ts.TotalMilliseconds - (i * AudioPortBlockTimeOut);
 
                 tm = AudioPortBlockTimeOut - (int)diff;
                 if (tm < 0)
@@ -1084,8 +1083,8 @@ namespace FenbeLio.Model
         {
             if (this.isRecording)
             {
-                var ata = SendCommand("AT+CLCC");
-                var res = TestFinishRecord(ata);
+                var answer = SendCommand("AT+CLCC");
+                var res = TestFinishRecord(answer);
 
                 if (res)
                 {
