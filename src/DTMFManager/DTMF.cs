@@ -46,7 +46,7 @@ namespace FenbeLio.DTMFManager
         /// The key whose row and column frequencies dominate the block, or (char)0 when no pair
         /// does.
         /// </summary>
-        public static char Dencode(short[] samples)
+        public static char Decode(short[] samples)
         {
             double energy = Energy(samples);
             int row = Dominant(samples, RowFrequencies, energy);

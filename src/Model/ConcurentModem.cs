@@ -338,11 +338,11 @@ namespace FenbeLio.Model
 
                             if (lookCounter == lookStep)
                             {
-                                currentKey = DTMF.Dencode(samples);
+                                currentKey = DTMF.Decode(samples);
                             }
                             else if (lookCounter == skip)
                             {
-                                var newKey = DTMF.Dencode(samples);
+                                var newKey = DTMF.Decode(samples);
 
                                 if (currentKey == newKey)
                                 {

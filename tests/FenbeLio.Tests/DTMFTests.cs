@@ -29,7 +29,7 @@ namespace FenbeLio.Tests
             {
                 for (int c = 0; c < 4; c++)
                 {
-                    Assert.Equal(keys[r][c], DTMF.Dencode(Block(rows[r], columns[c])));
+                    Assert.Equal(keys[r][c], DTMF.Decode(Block(rows[r], columns[c])));
                 }
             }
         }
@@ -39,8 +39,8 @@ namespace FenbeLio.Tests
         {
             Assert.True(DTMF.IsSilence(Block()));
             Assert.False(DTMF.IsSilence(Block(1000)));
-            Assert.Equal((char)0, DTMF.Dencode(Block(1000)));
-            Assert.Equal((char)0, DTMF.Dencode(Block(697)));
+            Assert.Equal((char)0, DTMF.Decode(Block(1000)));
+            Assert.Equal((char)0, DTMF.Decode(Block(697)));
         }
     }
 }
