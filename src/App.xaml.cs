@@ -69,7 +69,7 @@ namespace FenbeLio
             MainWindow.Activate();
         }
 
-        public void ShowBallon(string text, bool isError)
+        public void ShowBalloon(string text, bool isError)
         {
             notifyIcon.ShowBalloonTip(3000, AssemblyInformation.GetProductName(), text, isError ? ToolTipIcon.Error : ToolTipIcon.Info);
         }

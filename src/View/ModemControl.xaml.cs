@@ -273,7 +273,7 @@ namespace FenbeLio.View
 
 										if (Application.Current.MainWindow.Visibility == System.Windows.Visibility.Hidden)
 										{
-											(((Application)Application.Current) as App).ShowBallon(modem.Name + ": запись началась", false);
+											(((Application)Application.Current) as App).ShowBalloon(modem.Name + ": запись началась", false);
 										}
 										
 										HandleRecordCommand(null, null);
@@ -288,7 +288,7 @@ namespace FenbeLio.View
 
 								RecordButton.IsEnabled = false;
 
-								(((Application)Application.Current) as App).ShowBallon(modem.Name + ": не подключен", true);
+								(((Application)Application.Current) as App).ShowBalloon(modem.Name + ": не подключен", true);
 								break;
 							case ModemStatus.Undefined:
 								LogInfo("Undefined");

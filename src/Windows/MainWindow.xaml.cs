@@ -232,7 +232,7 @@ namespace FenbeLio.Windows
             // Hidden, not minimized, so the window leaves the taskbar; it can only be restored
             // from the tray.
             this.Visibility = System.Windows.Visibility.Hidden;
-            (Application.Current as App).ShowBallon("Приложение свернуто в трей", false);
+            (Application.Current as App).ShowBalloon("Приложение свернуто в трей", false);
             Log.Info("MainWindows hidden by Minimize");
         }
     }
