@@ -22,14 +22,14 @@ namespace FenbeLio.View
 	public partial class ModemControl : UserControl
 	{
 		#region Fields
-		/// <summary>
-		/// Snapshot of the last status shown, so repeated reports of the same status do not re-run
-		/// the status switch and its auto-record.
-		/// </summary>
 		ModemSettings modem;
 		ModemsLayout parentLayout;
 		private ConcurentManager manager;
 		int index;
+		/// <summary>
+		/// Snapshot of the last status shown, so repeated reports of the same status do not re-run
+		/// the status switch and its auto-record.
+		/// </summary>
 		ModemStatus? currentModemStatus;
 		#endregion
 
@@ -273,7 +273,7 @@ namespace FenbeLio.View
 
 										if (Application.Current.MainWindow.Visibility == System.Windows.Visibility.Hidden)
 										{
-											(((Application)Application.Current) as App).ShowBalloon(modem.Name + ": запись началась", false);
+											(Application.Current as App).ShowBalloon(modem.Name + ": запись началась", false);
 										}
 										
 										HandleRecordCommand(null, null);
@@ -288,7 +288,7 @@ namespace FenbeLio.View
 
 								RecordButton.IsEnabled = false;
 
-								(((Application)Application.Current) as App).ShowBalloon(modem.Name + ": не подключен", true);
+								(Application.Current as App).ShowBalloon(modem.Name + ": не подключен", true);
 								break;
 							case ModemStatus.Undefined:
 								LogInfo("Undefined");
