@@ -64,14 +64,14 @@ namespace FenbeLio.Model
                             continue;
                         }
 
-                        string r = deviceId.Substring(i, i1 - i);
+                        string groupKey = deviceId.Substring(i, i1 - i);
 
-                        if (!groups.ContainsKey(r))
+                        if (!groups.ContainsKey(groupKey))
                         {
-                            groups.Add(r, new List<ManagementObject>());
+                            groups.Add(groupKey, new List<ManagementObject>());
                         }
 
-                        groups[r].Add(listitem);
+                        groups[groupKey].Add(listitem);
                     }
                     catch
                     {
