@@ -187,11 +187,11 @@ namespace FenbeLio.Tools
 
 			arr[i] = r.channelNameLength;
 			i++;
-			System.Array.Copy(r.channelName, 0, arr, i, r.channelNameLength);
+			Array.Copy(r.channelName, 0, arr, i, r.channelNameLength);
 			i += r.channelNameLength;
 
 			Array.Copy(BitConverter.GetBytes(r.startDateTime), 0, arr, i, Marshal.SizeOf(r.startDateTime));
-			i += (int)Marshal.SizeOf(r.startDateTime);
+			i += Marshal.SizeOf(r.startDateTime);
 
 			Array.Copy(BitConverter.GetBytes(r.length), 0, arr, i, Marshal.SizeOf(r.length));
 			i += Marshal.SizeOf(r.length);
@@ -216,7 +216,7 @@ namespace FenbeLio.Tools
 
 			arr[i] = r.coLength;
 			i++;
-			System.Array.Copy(r.co, 0, arr, i, r.coLength);
+			Array.Copy(r.co, 0, arr, i, r.coLength);
 			i += r.coLength;
 
 			Array.Copy(BitConverter.GetBytes(r.coType), 0, arr, i, Marshal.SizeOf(r.coType));

@@ -17,8 +17,7 @@ namespace FenbeLio.Windows
 			// FromVisual returns null before the visual is shown in a window, and then Handle
 			// throws.
 			var source = PresentationSource.FromVisual(visual) as HwndSource;
-			IWin32Window win = new OldWindow(source.Handle);
-			return win;
+			return new OldWindow(source.Handle);
 		}
 
 		private sealed class OldWindow : IWin32Window
